@@ -371,10 +371,9 @@ internal static class FilterController
     {
         if (index < 0 || index >= DraftStats.Count) return;
         var s = DraftStats[index];
-        // Unlike the other editors this does not call SyncLiveHighlight, so an active filter keeps
-        // the old max until the next sync.
         s.MaxValue = null;
         DraftStats[index] = s;
+        SyncLiveHighlight();
     }
 
     public static string StatusLine()
