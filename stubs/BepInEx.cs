@@ -110,7 +110,7 @@ namespace BepInEx.Configuration
                     // An unreadable value falls back to the default, which is written back below.
                 }
             }
-            var entry = new ConfigEntry<T>(this, section, key, description, value);
+            var entry = new ConfigEntry<T>(this, section, key, value);
             Set(section, key, value!);
             return entry;
         }
@@ -150,16 +150,13 @@ namespace BepInEx.Configuration
         private readonly string _key;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, string description, T value)
+        internal ConfigEntry(ConfigFile file, string section, string key, T value)
         {
             _file = file;
             _section = section;
             _key = key;
-            Description = description;
             _value = value;
         }
-
-        public string Description { get; }
 
         public T Value
         {
