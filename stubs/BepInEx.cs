@@ -17,12 +17,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -36,12 +34,7 @@ namespace BepInEx
 
         public BepInDependency(string dependencyGuid, DependencyFlags flags = DependencyFlags.HardDependency)
         {
-            DependencyGUID = dependencyGuid;
-            Flags = flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     /// <summary>One loaded plug-in, as the chainloader records it.</summary>
@@ -87,10 +80,11 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    Section(section)[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && eq > 0)
+                    Section(section)[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
         }
 
