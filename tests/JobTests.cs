@@ -34,6 +34,11 @@ public class JobTests
     public void Highlight_MarksMatchingSlotGoldAndDimsTheRest()
     {
         Host.Reset(Host.Filter("crit", "Crit gear", "2026-02-01", Host.CritSnapshot(8)));
+        // With no filter on, the game's own highlight of a slot stays through a redraw.
+        Host.StaffSlot.SetHighlight(true);
+        Host.Frame();
+        Assert.True(Host.StaffSlot.Highlighted);
+
         FilterController.LoadDraftFrom(FilterController.Cached[0], applyActive: true);
         Host.Frame();
 
@@ -86,6 +91,24 @@ public class JobTests
         var ids = FilterStore.Load().Filters.Select(f => f.Id + ":" + f.Name);
         Assert.Equal(new[] { "ov-1:Overlay one", "own:Mine", "ov-2:Overlay two" }, ids);
         Assert.Equal(3, FilterController.Cached.Count);
+
+        // The saved filters can't be read for a moment (another process holds the file until a read
+        // has failed): the import fails and writes nothing, so they are not replaced by the overlay's.
+        Host.Reset(Host.Filter("own", "Mine", "2026-01-05"));
+        var warn = FilterStore.LogWarn;
+        var held = new FileStream(FilterStore.OwnPath, FileMode.Open, FileAccess.Read, FileShare.None);
+        FilterStore.LogWarn = message => { held.Dispose(); warn(message); };
+        try
+        {
+            log = Host.Logged(() => Host.Frame(KeyCode.F10));
+        }
+        finally
+        {
+            held.Dispose();
+            FilterStore.LogWarn = warn;
+        }
+        Assert.Contains("FilterHotkeys: ", log);
+        Assert.Equal(new[] { "own:Mine" }, FilterStore.Load().Filters.Select(f => f.Id + ":" + f.Name));
     }
 
     [Fact]

@@ -39,6 +39,13 @@ namespace SpiritValeInventoryFilter.Filter
         public static SavedFiltersFile Load() => ReadFile(OwnPath);
 
         /// <summary>
+        /// Load for the writers below: a file that exists but can't be read now throws instead of
+        /// reading as empty, so the Save that follows never replaces the saved filters.
+        /// </summary>
+        private static SavedFiltersFile LoadForWrite() =>
+            File.Exists(OwnPath) ? Deserialize(File.ReadAllText(OwnPath, Encoding.UTF8)) : new SavedFiltersFile();
+
+        /// <summary>
         /// Normalizes a null file or list before writing, so the serializer never sees a null
         /// Filters list. The version field is always written as 1.
         /// </summary>
@@ -65,7 +72,7 @@ namespace SpiritValeInventoryFilter.Filter
             if (overlay.Filters == null || overlay.Filters.Count == 0)
                 return 0;
 
-            var own = Load();
+            var own = LoadForWrite();
             // Maps Id to list index so an overlay entry replaces in place and keeps its position.
             // Ordinal comparison means Ids that differ only in case count as distinct.
             var byId = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -103,7 +110,7 @@ namespace SpiritValeInventoryFilter.Filter
         /// </summary>
         public static SavedFilterDto Upsert(string id, string name, SavedFilterSnapshot snapshot)
         {
-            var file = Load();
+            var file = LoadForWrite();
             // Round-trip "o" format in UTC, so the stored timestamps sort as text and don't depend
             // on the local culture.
             var now = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
@@ -145,7 +152,7 @@ namespace SpiritValeInventoryFilter.Filter
 
         public static bool Delete(string id)
         {
-            var file = Load();
+            var file = LoadForWrite();
             // Removes every entry with this id, duplicates included. Nothing is written when none
             // matched.
             int removed = file.Filters.RemoveAll(f => f != null && f.Id == id);

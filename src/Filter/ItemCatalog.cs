@@ -57,7 +57,7 @@ public static class ItemCatalog
         EnsureLoaded();
         // The capacity is capped at 64 so a large limit doesn't preallocate much; a limit of zero
         // or less still returns the first match, because the count check runs only after an add.
-        var list = new List<Entry>(Math.Min(limit, 64));
+        var list = new List<Entry>(Math.Clamp(limit, 0, 64));
         string n = (needle ?? "").Trim();
         bool haveNeedle = n.Length > 0;
         string lower = haveNeedle ? n.ToLowerInvariant() : "";

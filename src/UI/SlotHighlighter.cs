@@ -203,12 +203,15 @@ internal static class SlotHighlighter
         else
         {
             // With no record (for example after ClearAllVisible) only colours that match ours are
-            // reset; the game's own colours stay.
+            // reset, and the highlight only on a label in our colour; the game's own colours and
+            // highlight stay.
             if (IsOurs(text.color))
+            {
                 text.color = FallbackName;
+                TrySetNativeHighlight(owner, false);
+            }
             if (sprite != null && IsOursIcon(sprite.color))
                 sprite.color = FallbackIcon;
-            TrySetNativeHighlight(owner, false);
         }
     }
 
