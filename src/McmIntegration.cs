@@ -9,8 +9,8 @@ namespace SpiritValeInventoryFilter
     internal static class McmIntegration
     {
         /// <summary>
-        /// Must match the soft dependency declared on Plugin; when the menu plugin is not loaded,
-        /// registration is skipped quietly.
+        /// The soft dependency declared on Plugin; when the menu plugin is not loaded, registration
+        /// is skipped quietly.
         /// </summary>
         internal const string McmGuid = "selrelia.spiritvale.modconfigmenu";
 
@@ -64,9 +64,9 @@ namespace SpiritValeInventoryFilter
 
             ModPage page = ModConfigMenu.Register(
                 Plugin.GUID,
-                "SpiritVale Inventory Filter",
+                Plugin.NAME,
                 "Configure Inventory Filter hotkeys.",
-                "1.3.7");
+                Plugin.VERSION);
 
             page.AddHeader("HOTKEYS", "Hold modifiers, press the main key last, then release. Changes save immediately.");
             page.BindHotkey(toggleEditor, "Toggle filter editor", "Show or hide the on-screen filter editor.");

@@ -11,8 +11,8 @@ using UnityEngine;
 
 namespace SpiritValeInventoryFilter
 {
-    [BepInPlugin("local.spiritvale.inventoryfilter", "SpiritVale Inventory Filter", "1.3.7")]
-    [BepInDependency("selrelia.spiritvale.modconfigmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInPlugin(GUID, NAME, VERSION)]
+    [BepInDependency(McmIntegration.McmGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BasePlugin
     {
         public const string GUID = "local.spiritvale.inventoryfilter";
