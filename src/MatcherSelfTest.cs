@@ -86,7 +86,7 @@ namespace SpiritValeInventoryFilter
                                 ItemId = "Foo\"Bar",
                                 ItemType = "2",
                                 StatMode = "all",
-                                Stats = { new SavedStatFilter { Type = 15, Name = "Critical chance", MinValue = 5.5 } }
+                                Stats = { new SavedStatFilter { Type = (int)StatType.CRATE, Name = "Critical chance", MinValue = 5.5 } }
                             }
                         }
                     }

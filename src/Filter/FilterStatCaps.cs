@@ -93,13 +93,13 @@ public static class FilterStatCaps
             pool[kv.Key] = kv.Value;
 
         string[] groups;
-        // Type 3 uses only Artifact caps, type 2 uses the equipment groups, and any other type
+        // Artifacts use only Artifact caps, equipment uses the equipment groups, and any other type
         // uses every group.
-        if (itemType == 3)
+        if (itemType == (int)InventoryItemType.Artifact)
         {
             groups = new[] { "Artifact" };
         }
-        else if (itemType == 2)
+        else if (itemType == (int)InventoryItemType.Equipment)
         {
             groups = EquipmentGroups;
         }

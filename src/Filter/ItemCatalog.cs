@@ -153,8 +153,8 @@ public static class ItemCatalog
             }
 
             int tKey = json.IndexOf("\"t\"", afterN, StringComparison.Ordinal);
-            // A missing or unreadable "t" gives type 2.
-            int itemType = 2;
+            // A missing or unreadable "t" gives Equipment.
+            int itemType = (int)InventoryItemType.Equipment;
             if (tKey >= 0 && tKey < afterN + 40)
             {
                 int colon = json.IndexOf(':', tKey);

@@ -23,8 +23,7 @@ public static class ItemTypeLabels
     {
         if (string.IsNullOrWhiteSpace(raw))
             return null;
-        // Only 0–6 is accepted, the same as Labels.Length; other numbers or text give null (any
-        // type).
-        return int.TryParse(raw.Trim(), out var n) && n >= 0 && n <= 6 ? n : null;
+        // Only codes with a label (0–6) are accepted; other numbers or text give null (any type).
+        return int.TryParse(raw.Trim(), out var n) && n >= 0 && n < Labels.Length ? n : null;
     }
 }

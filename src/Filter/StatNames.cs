@@ -155,7 +155,7 @@ public static class StatNames
     }
 
     /// <summary>
-    /// Item type 3 narrows the list to ArtifactTypes. The result is sorted by the current display
+    /// The Artifact item type narrows the list to ArtifactTypes. The result is sorted by the current display
     /// name, so runtime names change the order.
     /// </summary>
     public static List<KeyValuePair<int, string>> GetOrderedEntries(int itemType = -1)
@@ -164,7 +164,7 @@ public static class StatNames
         foreach (int t in FilterableTypes)
         {
             // Artifact: only stats valid on Artifact rows — PrimaryStats (0–5), AtkMult, MatkMult, HpMult, MpMult.
-            if (itemType == 3 && !ArtifactTypes.Contains(t))
+            if (itemType == (int)InventoryItemType.Artifact && !ArtifactTypes.Contains(t))
                 continue;
             list.Add(new KeyValuePair<int, string>(t, GetName(t)));
         }

@@ -116,8 +116,8 @@ internal static class FilterController
         DraftId = "";
         DraftName = "New filter";
         DraftItemId = "";
-        // A new draft starts on item type 2, not on -1 ("Any type").
-        DraftItemType = 2;
+        // A new draft starts on Equipment, not on -1 ("Any type").
+        DraftItemType = (int)InventoryItemType.Equipment;
         DraftMatchAny = false;
         DraftStats.Clear();
     }
@@ -273,7 +273,7 @@ internal static class FilterController
     {
         // At most 4 stat rows; further adds are ignored.
         if (DraftStats.Count >= 4) return;
-        const int baseType = 15;
+        const int baseType = (int)StatType.CRATE;
         FilterStatCaps.ApplyDefaults(baseType, DraftItemType, out var minValue, out var maxValue);
         DraftStats.Add(new DraftStat
         {
