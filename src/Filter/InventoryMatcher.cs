@@ -195,8 +195,7 @@ namespace SpiritValeInventoryFilter.Filter
                 existing.MaxRoll = TighterMax(existing.MaxRoll, f.MaxRoll);
             }
 
-            var list = new List<StatFilter>(byType.Values);
-            return list;
+            return new List<StatFilter>(byType.Values);
         }
 
         private static bool HaystackContains(ItemView item, string needle)

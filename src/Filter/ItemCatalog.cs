@@ -39,7 +39,7 @@ public static class ItemCatalog
         {
             string? json = ReadEmbeddedOrFile();
             if (!string.IsNullOrEmpty(json))
-                ParseCompact(json!, _all);
+                ParseCompact(json, _all);
         }
         catch (Exception ex)
         {
@@ -48,7 +48,7 @@ public static class ItemCatalog
 
         // Sorting by name here lets Search return results in alphabetical order without sorting
         // each call.
-        _all!.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+        _all.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
         Plugin.Logger?.LogInfo($"Item catalog: {_all.Count} entries");
     }
 
@@ -104,7 +104,7 @@ public static class ItemCatalog
 
         if (resName != null)
         {
-            using var rs = asm.GetManifestResourceStream(resName!);
+            using var rs = asm.GetManifestResourceStream(resName);
             if (rs != null)
             {
                 using var r = new StreamReader(rs, Encoding.UTF8);

@@ -184,12 +184,12 @@ public static class StatNames
     /// A numeric string is taken as a type id as-is, even if no name exists for it, so "999"
     /// resolves to 999.
     /// </summary>
-    public static bool TryResolve(string? orNumber, out int type)
+    public static bool TryResolve(string? nameOrNumber, out int type)
     {
         type = 0;
-        if (string.IsNullOrWhiteSpace(orNumber))
+        if (string.IsNullOrWhiteSpace(nameOrNumber))
             return false;
-        string t = orNumber.Trim();
+        string t = nameOrNumber.Trim();
         if (int.TryParse(t, out type))
             return true;
         return ByNormalizedName.TryGetValue(Normalize(t), out type);

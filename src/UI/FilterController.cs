@@ -143,8 +143,8 @@ internal static class FilterController
                 Type = st.Type,
                 Name = StatNames.GetName(st.Type),
                 Percent = StatNames.IsPercent(st.Type),
-                MinValue = st.MinValue.HasValue ? (double?)st.MinValue.Value : null,
-                MaxValue = st.MaxValue.HasValue ? (double?)st.MaxValue.Value : null,
+                MinValue = st.MinValue,
+                MaxValue = st.MaxValue,
             });
         }
         return snap;
@@ -226,8 +226,7 @@ internal static class FilterController
 
     public static void CycleItemType(int delta)
     {
-        var cur = DraftItemType;
-        var next = cur + delta;
+        var next = DraftItemType + delta;
         // Item type cycles through -1 ("Any type") to 6 and wraps at both ends, e.g. 6 + 1 gives
         // -1 and -1 - 1 gives 6.
         if (next < -1) next = 6;
@@ -380,9 +379,9 @@ internal static class FilterController
     {
         var state = ActiveFilter.Enabled ? "ON" : "OFF";
         var name = string.IsNullOrWhiteSpace(DraftName) ? "(unnamed)" : DraftName;
-        var m = ActiveFilter.IsActive
+        var counts = ActiveFilter.IsActive
             ? $"  ·  {ActiveFilter.FrameMatched}/{ActiveFilter.FrameChecked} match"
             : "";
-        return $"Filter {state}  ·  {name}{m}";
+        return $"Filter {state}  ·  {name}{counts}";
     }
 }
