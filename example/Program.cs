@@ -1,4 +1,4 @@
-// The start: plays the mod loader's and the game's part for the plug-in. It loads the plug-in as
+// Example host: plays the mod loader's and the game's part for the plug-in. It loads the plug-in as
 // the loader does, builds a small inventory, then runs one frame per line read from standard input
 // and prints what changed on screen after each.
 using System.Globalization;

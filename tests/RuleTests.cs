@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SpiritValeInventoryFilter.Tests;
 
-/// <summary>The rules the jobs rest on, related cases grouped.</summary>
+/// <summary>The rules the features rest on, related cases grouped.</summary>
 public class RuleTests
 {
     public RuleTests() => Host.Reset();

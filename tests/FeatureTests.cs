@@ -8,12 +8,12 @@ using BepInEx.Unity.IL2CPP.Configuration;
 
 namespace SpiritValeInventoryFilter.Tests;
 
-/// <summary>One test for each job of the plug-in, through the plug-in as Load joins it.</summary>
-public class JobTests
+/// <summary>One test for each feature of the plug-in, run through the plug-in as Load wires it up.</summary>
+public class FeatureTests
 {
     private static readonly Color Gold = new(1f, 0.85f, 0.25f, 1f);
 
-    public JobTests() => Host.Reset();
+    public FeatureTests() => Host.Reset();
 
     [Fact]
     public void Load_BindsSettingsWithDefaultsAndLogsLoaded()
