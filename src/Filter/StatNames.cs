@@ -155,8 +155,8 @@ public static class StatNames
     }
 
     /// <summary>
-    /// The Artifact item type narrows the list to ArtifactTypes. The result is sorted by the current display
-    /// name, so runtime names change the order.
+    /// The Artifact item type narrows the list to ArtifactTypes. The result is sorted by the
+    /// current display name, so runtime names change the order.
     /// </summary>
     public static List<KeyValuePair<int, string>> GetOrderedEntries(int itemType = -1)
     {
